@@ -45,6 +45,20 @@ public class ClientSireneStation : InfluxEntity
     /// </summary>
     public override bool IsHidden => true;
 
+    public ScalarTimeSeries IndicatorTimeSeries
+    {
+        get => IndicatorTimeSeriesReference.Instance;
+        set => IndicatorTimeSeriesReference.Instance = value;
+    }
+
+    public IList<SirenesMeasure> Measures => MeasuresCollection.Collection;
+
+    public SireneStationPhoto Photo
+    {
+        get => PhotoReference.Instance;
+        set => PhotoReference.Instance = value;
+    }
+
     [DataMember, LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesResources.Location)),Required]
     public Location? Location { get; set; }
 

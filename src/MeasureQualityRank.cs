@@ -7,7 +7,7 @@ namespace FendaVia.Influx.Sirenes {
     /// <summary>
     /// Measure quality rank.
     /// </summary>
-    [DataContract(Namespace = Sirenes.XMLNS)]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesResources.QualityRank))]
     [Flags]
     public enum MeasureQualityRank

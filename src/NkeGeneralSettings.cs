@@ -12,7 +12,7 @@ using FendaVia.Influx.Entities;
 /// <summary>
 /// Defines the NKE sirene general settings.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(NkeGeneralSettings))]
 public class NkeGeneralSettings : InfluxSettingsEntity
 {

@@ -9,7 +9,7 @@ using FendaVia.Em2s.Configuration;
 /// <summary>
 /// Defines the NKE measure mapping settings.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [Em2s.LocalizableDisplayName(typeof(SirenesResources), nameof(NkeGeneralSettingsMeasureMapping))]
 public class NkeGeneralSettingsMeasureMapping
 {

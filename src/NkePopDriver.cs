@@ -54,6 +54,7 @@ namespace FendaVia.Influx.Sirenes
                         continue;
                     }
 
+                    fileName = Path.Combine(attachementsPath, fileName);
                     if (File.Exists(fileName))
                     {
                         hasReachedLastMessageServerTime = true;

@@ -14,7 +14,7 @@ using FendaVia.Em2s.TimeSeries;
 /// <summary>
 /// Defines an NKE sirene station.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(NkeSireneStation))]
 public class NkeSireneStation : SireneStationBase
 {

@@ -6,7 +6,7 @@ namespace FendaVia.Influx.Sirenes;
 /// <summary>
 /// Defines a sirene station.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(SireneStation))]
 public class SireneStation : SireneStationBase
 {

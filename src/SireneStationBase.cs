@@ -13,7 +13,7 @@ namespace FendaVia.Influx.Sirenes
     /// Abstract base for a siren station: holds its location, photo and the manual, automatic,
     /// final invalidation and indicator series, and wires the computed ones.
     /// </summary>
-    [DataContract(Name = nameof(SireneStationBase), Namespace = SirenesSchemaDef.NamespaceUri)]
+    [DataContract(Name = nameof(SireneStationBase), Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesResources.SireneStation))]
     public abstract class SireneStationBase : InfluxEntity, ILocalizableEntity
     {

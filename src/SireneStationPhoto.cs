@@ -8,7 +8,7 @@ namespace FendaVia.Influx.Sirenes
     /// <summary>
     /// Separate entity so the photo bytes are stored and loaded apart from the station.
     /// </summary>
-    [DataContract(Namespace = SirenesSchemaDef.NamespaceUri)]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesResources.SireneStationPhoto))]
     public class SireneStationPhoto : InfluxEntity
     {

@@ -8,7 +8,7 @@ using FendaVia.Em2s;
 /// <summary>
 /// Defines a time series validator that check if a value fit the quantity min and max values.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesDefaultValidator))]
 public class SirenesDefaultValidator : ValidatorBase<double>
 {

@@ -10,7 +10,7 @@ using FendaVia.Em2s.TimeSeries;
 /// <summary>
 /// Defines a measure of the sirene station.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesMeasure))]
 public class SirenesMeasure : InfluxEntity
 {

@@ -8,7 +8,7 @@ using FendaVia.Em2s.Configuration;
 /// <summary>
 /// Defines the Sirene measure settings.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesMeasureSetting))]
 public class SirenesMeasureSetting
 {

@@ -9,7 +9,7 @@ using FendaVia.Em2s.Configuration;
 /// <summary>
 /// Defines the settings for the Sirene application.
 /// </summary>
-[DataContract(Namespace = Consts.XmlNamespace)]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 [LocalizableDisplayName(typeof(SirenesResources), nameof(SirenesSettings))]
 public class SirenesSettings : InfluxSettingsEntity
 {
@@ -56,9 +56,8 @@ public class SirenesSettings : InfluxSettingsEntity
         this.AppendQuantitySettings(context, "OxygenSaturation", 30, 100);
         this.AppendQuantitySettings(context, "Temperature", 5, 30);
         this.AppendQuantitySettings(context, "Conductivity", 0, 1000);
-        // The mnemonic is looked up with exact, case-sensitive equality, so it must match the
-        // stored mnemonic exactly.
-        this.AppendQuantitySettings(context, "Ph", 4, 9);
+        // The mnemonic is looked up with exact, case-sensitive equality: pH is stored as "PH".
+        this.AppendQuantitySettings(context, "PH", 4, 9);
         this.AppendQuantitySettings(context, "Phycocyanin", 0, 1000);
         this.AppendQuantitySettings(context, "Turbidity", 0, 10000);
         this.AppendQuantitySettings(context, "Salinity", 0, 20);

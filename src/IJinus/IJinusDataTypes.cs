@@ -8,7 +8,7 @@ namespace FendaVia.Influx.Sirenes.IJinus {
     /// written by its name, so renaming a member changes the stored form even when its number stays
     /// the same.
     /// </summary>
-    [DataContract(Namespace = $"{Sirenes.XMLNS}")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     public enum IJinusDataTypes
     {
         /// <summary>
@@ -52,15 +52,11 @@ namespace FendaVia.Influx.Sirenes.IJinus {
         [EnumMember]
         [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Current100))]
         Current100 = 0xA,
-        /// <summary>
-        /// The label key here differs from the member name, so this member is displayed with the
-        /// text of that key.
-        /// </summary>
         [EnumMember]
-        [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Unsigned))]
+        [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Tsys1))]
         Tsys1 = 0xB,
         [EnumMember]
-        [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Unsigned))]
+        [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Temp10))]
         Temp10 = 0xC,
         [EnumMember]
         [LocalizableEnumMemberDisplayName(typeof(IJinusResources), nameof(IJinusResources.Temp16))]
