@@ -1,5 +1,6 @@
 // Stand-in of the Influx host platform: the configuration repository over the host's in-memory entities,
 // its save and validation, and the quantities importer.
+using System.ComponentModel.DataAnnotations;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.Metadata;
@@ -82,7 +83,7 @@ namespace FendaVia.Em2s.Configuration
     /// <summary>
     /// Add and Update mark entities; SaveChanges runs each marked entity's save hook (entities added meanwhile
     /// too), stores the instances that they own as their children, validates them, and throws with the
-    /// messages of the errors found.
+    /// messages of the errors found (a ValidationException).
     /// </summary>
     public sealed class ConfigurationRepository(ConfigurationStore store, IServiceProvider serviceProvider) : IConfigurationRepository, IObjectValidationContext
     {
@@ -148,7 +149,7 @@ namespace FendaVia.Em2s.Configuration
             changed.Clear();
             if (errors.Count > 0)
             {
-                throw new InvalidOperationException(string.Join(Environment.NewLine, errors.Select(e => e.Message)));
+                throw new ValidationException(string.Join(Environment.NewLine, errors.Select(e => e.Message)));
             }
 
             store.Version++;
