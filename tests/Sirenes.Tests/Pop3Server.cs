@@ -19,11 +19,7 @@ public sealed class Pop3Server : IDisposable
 
     public Pop3Server()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
+        Port = FreePort();
         Directory.CreateDirectory(Path.Combine(folder, "mail"));
         Directory.CreateDirectory(Path.Combine(folder, "home"));
         foreach (string path in new[] { folder, Path.Combine(folder, "mail"), Path.Combine(folder, "home") })
@@ -67,6 +63,16 @@ public sealed class Pop3Server : IDisposable
     }
 
     public int Port { get; }
+
+    /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     /// <summary>Delivers a mail to the user's mailbox, with each attachment as a text file.</summary>
     public void AddMail(string user, DateTimeOffset date, params (string Name, string Content)[] attachments)
