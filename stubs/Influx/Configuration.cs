@@ -77,7 +77,7 @@ namespace FendaVia.Em2s.Configuration
         public T[] GetChildren<T>(Guid parentId) where T : EntityBase => GetEntities<T>().Where(e => e.Parent?.Id == parentId).ToArray();
 
         public Quantity GetStandardQuantity(StandardQuantities quantity) =>
-            GetEntities<Quantity>().SingleOrDefault(q => q.Mnemonic == ConfigurationStore.StandardQuantities[quantity].Mnemonic);
+            GetEntities<Quantity>().SingleOrDefault(q => q.Mnemonic == ConfigurationStore.Standards[quantity].Mnemonic);
     }
 
     /// <summary>
@@ -173,7 +173,7 @@ namespace FendaVia.Em2s.Configuration
     /// <summary>The host's configuration: its entities, seeded with the standard quantities, and the number of saves.</summary>
     public class ConfigurationStore
     {
-        internal static readonly Dictionary<StandardQuantities, (string Mnemonic, string Name, string Unit)> StandardQuantities = new()
+        internal static readonly Dictionary<StandardQuantities, (string Mnemonic, string Name, string Unit)> Standards = new()
         {
             [Influx.StandardQuantities.Bool] = ("Bool", "Booléen", "Unitless"),
             [Influx.StandardQuantities.Temperature] = ("Temperature", "Température", "DegreeCelsius"),
@@ -191,7 +191,7 @@ namespace FendaVia.Em2s.Configuration
         };
 
         public List<EntityBase> Entities { get; } =
-            StandardQuantities.Values.Select(q => (EntityBase)new Quantity { Mnemonic = q.Mnemonic, Name = q.Name, Unit = q.Unit }).ToList();
+            Standards.Values.Select(q => (EntityBase)new Quantity { Mnemonic = q.Mnemonic, Name = q.Name, Unit = q.Unit }).ToList();
 
         public int Version { get; internal set; }
     }
