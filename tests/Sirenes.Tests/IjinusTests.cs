@@ -93,19 +93,7 @@ public class IjinusTests
         repository.SaveChanges();
         Write(badFolder, "a.bin", (byte)8, Seconds(Time), Temp16, (byte)0, (short)20);
 
-        var recorder = new Recorder();
-        TraceSource trace = TraceSourceExtensions.Create("FendaVia.Influx.Sirenes");
-        trace.Listeners.Add(recorder);
-        try
-        {
-            Run(host, module, repository);
-        }
-        finally
-        {
-            trace.Listeners.Remove(recorder);
-        }
-
-        var errors = recorder.Events.Where(e => e.Type == TraceEventType.Error).Select(e => e.Message).ToList();
+        var errors = TestHost.CaptureTrace(() => Run(host, module, repository)).Where(e => e.Type == TraceEventType.Error).Select(e => e.Message).ToList();
         Assert.Equal(2, errors.Count);
         Assert.StartsWith(SirenesResources.ErrorProcessing, errors[0]);
         Assert.Contains(nameof(EndOfStreamException), errors[1]);
@@ -223,20 +211,5 @@ public class IjinusTests
         repository.SaveChanges();
         host.StartExecution(module);
         host.RunTask(host.Tasks.Tasks.Single());
-    }
-
-    private sealed class Recorder : TraceListener
-    {
-        public List<(TraceEventType Type, string Message)> Events { get; } = [];
-
-        public override void TraceEvent(TraceEventCache cache, string source, TraceEventType type, int id, string message) => Events.Add((type, message));
-
-        public override void Write(string message)
-        {
-        }
-
-        public override void WriteLine(string message)
-        {
-        }
     }
 }

@@ -80,18 +80,7 @@ public class NkeTests
         repository.SaveChanges();
         host.StartExecution(module);
 
-        var log = new StringWriter();
-        var listener = new TextWriterTraceListener(log);
-        TraceSource trace = TraceSourceExtensions.Create(typeof(SirenesModule).Namespace);
-        trace.Listeners.Add(listener);
-        try
-        {
-            host.RunTask(host.Tasks.Tasks.Single());
-        }
-        finally
-        {
-            trace.Listeners.Remove(listener);
-        }
+        var errors = TestHost.CaptureTrace(() => host.RunTask(host.Tasks.Tasks.Single())).Where(e => e.Type == TraceEventType.Error).ToList();
 
         DateTime[] times = [new(2026, 12, 1, 11, 0, 0, DateTimeKind.Utc), new(2026, 12, 2, 11, 0, 0, DateTimeKind.Utc)];
         var measure = host.EntityStore.GetEntities<SirenesMeasure>().Single(m => m.Name == "Température");
@@ -100,8 +89,7 @@ public class NkeTests
         var raw = host.EntityStore.GetEntities<ScalarTimeSeries>().Single(s => s.Parent is Folder && s.Name == "Batterie");
         Assert.Equal([(times[0], 3.6), (times[1], 3.5)], raw.DataSamples.Select(s => (s.Time, s.Value)));
         Assert.Empty(Directory.GetFiles(NkeEnvironment.ProcessDirectory));
-        Assert.Contains("Error", log.ToString());
-        Assert.Contains("SocketException", log.ToString());
+        Assert.Contains(errors, e => e.Message.Contains(nameof(System.Net.Sockets.SocketException)));
     }
 
     [Fact]

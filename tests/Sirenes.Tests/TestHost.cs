@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using FendaVia.Em2s;
 using FendaVia.Influx.Host;
 using FendaVia.Influx.Sirenes;
 
@@ -25,5 +27,38 @@ internal static class TestHost
         string folder = Path.Combine(Path.GetTempPath(), "sirenes-tests", Path.GetRandomFileName());
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    /// <summary>The events that the module traces while <paramref name="run"/> runs.</summary>
+    public static List<(TraceEventType Type, string Message)> CaptureTrace(Action run)
+    {
+        var recorder = new Recorder();
+        TraceSource trace = TraceSourceExtensions.Create(typeof(SirenesModule).Namespace);
+        trace.Listeners.Add(recorder);
+        try
+        {
+            run();
+        }
+        finally
+        {
+            trace.Listeners.Remove(recorder);
+        }
+
+        return recorder.Events;
+    }
+
+    private sealed class Recorder : TraceListener
+    {
+        public List<(TraceEventType Type, string Message)> Events { get; } = [];
+
+        public override void TraceEvent(TraceEventCache cache, string source, TraceEventType type, int id, string message) => Events.Add((type, message));
+
+        public override void Write(string message)
+        {
+        }
+
+        public override void WriteLine(string message)
+        {
+        }
     }
 }
