@@ -51,7 +51,7 @@ namespace FendaVia.Influx.Sirenes
                 }
                 catch (Exception exc)
                 {
-                    TraceSource.TraceError(StringHelper.FormatCurrentCulture(SirenesResources.ErrorProcessing, station.Name));
+                    TraceSource.TraceError(StringHelper.FormatCurrentCulture("{0} {1}", SirenesResources.ErrorProcessing, station.Name));
                     TraceSource.TraceException(exc);
                 }
             }

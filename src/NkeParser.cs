@@ -96,7 +96,7 @@ namespace FendaVia.Influx.Sirenes
             {
                 // Any parse or read error is rethrown with the file name, so no partial list is
                 // returned.
-                throw new InvalidOperationException(StringHelper.FormatCurrentCulture(SirenesResources.ErrorProcessing, fileName), exc);
+                throw new InvalidOperationException(StringHelper.FormatCurrentCulture("{0} {1}", SirenesResources.ErrorProcessing, fileName), exc);
             }
 
         }

@@ -43,7 +43,7 @@ namespace FendaVia.Influx.Sirenes
                 }
                 catch (Exception ex)
                 {
-                    TraceSource.TraceError(SirenesResources.ErrorProcessing.FormatCurrentCulture(station.Name));
+                    TraceSource.TraceError("{0} {1}".FormatCurrentCulture(SirenesResources.ErrorProcessing, station.Name));
                     TraceSource.TraceException(ex);
                 }
             }

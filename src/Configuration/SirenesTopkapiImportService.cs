@@ -47,8 +47,8 @@ namespace FendaVia.Influx.Sirenes.Configuration
             catch (Exception ex)
             {
                 // Any failure inside the try block is rethrown as NotSupportedException, with the
-                // inner message formatted into the resource text under invariant culture.
-                throw new NotSupportedException(string.Format(System.Globalization.CultureInfo.InvariantCulture, SirenesResources.NoUpdated, ex.Message));
+                // inner message after the resource text, formatted under invariant culture.
+                throw new NotSupportedException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1}", SirenesResources.NoUpdated, ex.Message));
             }
 
         }

@@ -95,7 +95,7 @@ public class IjinusTests
 
         var errors = TestHost.CaptureTrace(() => Run(host, module, repository)).Where(e => e.Type == TraceEventType.Error).Select(e => e.Message).ToList();
         Assert.Equal(2, errors.Count);
-        Assert.StartsWith(SirenesResources.ErrorProcessing, errors[0]);
+        Assert.Equal($"{SirenesResources.ErrorProcessing} Ijinus", errors[0]);
         Assert.Contains(nameof(EndOfStreamException), errors[1]);
         Assert.True(File.Exists(bad));
         Assert.False(File.Exists(good));

@@ -172,7 +172,7 @@ public class ModuleTests
 
         Assert.Throws<InvalidOperationException>(() => service.Update(context, Guid.NewGuid(), []));
         var failure = Assert.Throws<NotSupportedException>(() => service.Update(new FailingImportContext(context), station.Id, []));
-        Assert.Equal(SirenesResources.NoUpdated, failure.Message);
+        Assert.Equal($"{SirenesResources.NoUpdated} disk", failure.Message);
         Assert.Throws<NotImplementedException>(() => service.Import(context, []));
     }
 

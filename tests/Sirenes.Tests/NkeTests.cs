@@ -89,7 +89,8 @@ public class NkeTests
         var raw = host.EntityStore.GetEntities<ScalarTimeSeries>().Single(s => s.Parent is Folder && s.Name == "Batterie");
         Assert.Equal([(times[0], 3.6), (times[1], 3.5)], raw.DataSamples.Select(s => (s.Time, s.Value)));
         Assert.Empty(Directory.GetFiles(NkeEnvironment.ProcessDirectory));
-        Assert.Contains(errors, e => e.Message.Contains(nameof(System.Net.Sockets.SocketException)));
+        Assert.Equal($"{SirenesResources.ErrorProcessing} Down", errors[0].Message);
+        Assert.Contains(nameof(System.Net.Sockets.SocketException), errors[1].Message);
     }
 
     [Fact]
@@ -127,6 +128,7 @@ public class NkeTests
 
         var error = Assert.Throws<InvalidOperationException>(() => NkeParser.GetMeasureData(file, null));
 
+        Assert.Equal($"{SirenesResources.ErrorProcessing} {file}", error.Message);
         Assert.IsType<FormatException>(error.InnerException);
     }
 
