@@ -64,9 +64,7 @@ public class SirenesMeasure : InfluxEntity
     {
         var minMaxValidator = this.ValueTimeSeries?.Validators.OfType<ScalarMinMaxValidator>().FirstOrDefault();
         var defaultValidator = this.ValueTimeSeries?.Validators.OfType<SirenesDefaultValidator>().FirstOrDefault();
-        // The setting check reads ValueTimeSeries.QuantityId without a null check, so it is
-        // reached with a null value series only when both validator lookups return null.
-        if (defaultValidator == null && minMaxValidator == null && settings.MeasureSettings.FirstOrDefault(m => m.QuantityId == this.ValueTimeSeries.QuantityId) != null)
+        if (defaultValidator == null && minMaxValidator == null && settings.MeasureSettings.FirstOrDefault(m => m.QuantityId == this.ValueTimeSeries?.QuantityId) != null)
         {
             defaultValidator = new();
             this.ValueTimeSeries.Validators.Add(defaultValidator);

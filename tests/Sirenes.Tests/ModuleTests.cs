@@ -104,6 +104,18 @@ public class ModuleTests
     }
 
     [Fact]
+    public void SavingAMeasureWithoutValueSeriesReportsTheEmptyReference()
+    {
+        var (host, _) = TestHost.StartConfiguration();
+        using var repository = host.CreateConfigurationRepositoryFromCurrentVersion();
+        var station = new SireneStation { Name = "S", Location = new Location { Latitude = 43, Longitude = 5 } };
+        repository.Add(station);
+        repository.Add(new SirenesMeasure { Name = "T", Parent = station });
+
+        Assert.Equal("T: a required reference is empty.", Assert.Throws<ValidationException>(repository.SaveChanges).Message);
+    }
+
+    [Fact]
     public void SetupRegistersThePopDriverAndTheClientModule()
     {
         var (host, _) = TestHost.StartConfiguration();
