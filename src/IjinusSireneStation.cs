@@ -111,7 +111,7 @@ public class IjinusSireneStation : SireneStationBase
                     }
 
                     // variables raw data
-                    ScalarTimeSeries? scalarTimeSeriesForMeasure = scalarTimeSeries.FirstOrDefault(e => ((IJinusDataSource)e.Source!).DataId == dataIdentifier);
+                    ScalarTimeSeries? scalarTimeSeriesForMeasure = scalarTimeSeries.FirstOrDefault(e => (e.Source as IJinusDataSource)?.DataId == dataIdentifier);
                     if (scalarTimeSeriesForMeasure is null)
                     {
                         scalarTimeSeriesForMeasure = new()

@@ -49,7 +49,7 @@ namespace FendaVia.Influx.Sirenes
                 {
                     ProcessStation(context, dispatcher, station);
                 }
-                catch (Exception exc)
+                catch (Exception exc) when (exc is not OperationCanceledException)
                 {
                     TraceSource.TraceError(StringHelper.FormatCurrentCulture("{0} {1}", SirenesResources.ErrorProcessing, station.Name));
                     TraceSource.TraceException(exc);

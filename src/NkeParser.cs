@@ -28,7 +28,7 @@ namespace FendaVia.Influx.Sirenes
                         if (line.StartsWith("v:", StringComparison.InvariantCultureIgnoreCase))
                         {
                             var data = line.Split(',');
-                            tags.Add(data[1]);
+                            tags.Add(data[1].Trim());
                         }
                     }
                 }

@@ -208,9 +208,9 @@ public class NkeSireneStation : SireneStationBase
                     context.Repository.Add(measure);
                 }
 
-                // Each tag also gets one raw series in the folder. This cast is not null-checked,
-                // so a series without an NkeDataSource source throws here.
-                ScalarTimeSeries fileSeries = series.FirstOrDefault(e => (e.Source as NkeDataSource).FileTagName == tagName);
+                // Each tag also gets one raw series in the folder; series with another source type
+                // never match.
+                ScalarTimeSeries fileSeries = series.FirstOrDefault(e => (e.Source as NkeDataSource)?.FileTagName == tagName);
                 if (fileSeries == null)
                 {
                     fileSeries = new ScalarTimeSeries()

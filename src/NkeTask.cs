@@ -82,6 +82,7 @@ namespace FendaVia.Influx.Sirenes
             List<NkeDataSource> indicatorAndMeasureSources = context.EntityStore.FindDescendant<ScalarTimeSeries>(station)
                 .Select(ts => ts.Source)
                 .OfType<NkeDataSource>()
+                .Except(indicatorSources)
                 .ToList();
 
             DirectoryInfo directoryInfo = new DirectoryInfo(NkeEnvironment.ProcessDirectory);

@@ -64,7 +64,7 @@ public class SirenesMeasure : InfluxEntity
     {
         var minMaxValidator = this.ValueTimeSeries?.Validators.OfType<ScalarMinMaxValidator>().FirstOrDefault();
         var defaultValidator = this.ValueTimeSeries?.Validators.OfType<SirenesDefaultValidator>().FirstOrDefault();
-        if (defaultValidator == null && minMaxValidator == null && settings.MeasureSettings.FirstOrDefault(m => m.QuantityId == this.ValueTimeSeries?.QuantityId) != null)
+        if (this.ValueTimeSeries != null && defaultValidator == null && minMaxValidator == null && settings.MeasureSettings.FirstOrDefault(m => m.QuantityId == this.ValueTimeSeries.QuantityId) != null)
         {
             defaultValidator = new();
             this.ValueTimeSeries.Validators.Add(defaultValidator);

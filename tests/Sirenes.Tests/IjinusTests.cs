@@ -47,6 +47,13 @@ public class IjinusTests
         repository.Update(station);
         repository.SaveChanges();
         Assert.Equal(count, host.Configuration.Entities.Count);
+
+        // A new type gets its raw series; a series that the user put in the raw folder, with no source, is passed over.
+        repository.Add(new ScalarTimeSeries { Name = "Manual", Parent = raw });
+        Write(folder, "new10.bin", (byte)8, Seconds(Time), (byte)IJinusDataTypes.Conductivity, (byte)0, 500);
+        repository.Update(station);
+        repository.SaveChanges();
+        Assert.Single(host.Configuration.Entities.OfType<ScalarTimeSeries>(), s => s.Parent == raw && s.Source is IJinusDataSource { DataId: IJinusDataTypes.Conductivity });
     }
 
     [Theory]

@@ -111,6 +111,7 @@ public class ModuleTests
         var station = new SireneStation { Name = "S", Location = new Location { Latitude = 43, Longitude = 5 } };
         repository.Add(station);
         repository.Add(new SirenesMeasure { Name = "T", Parent = station });
+        repository.GetSingletonEntity<SirenesSettings>().MeasureSettings.Add(new SirenesMeasureSetting());
 
         Assert.Equal("T: a required reference is empty.", Assert.Throws<ValidationException>(repository.SaveChanges).Message);
     }

@@ -94,6 +94,38 @@ public class NkeTests
     }
 
     [Fact]
+    public void NkeTaskFillsTheRawSeriesOfAMeasureAndFolderMadeBeforeTheDownload()
+    {
+        InfluxEnvironment.DataDirectory = TestHost.CreateFolder();
+        using var server = new Pop3Server();
+        var (host, module) = TestHost.StartConfiguration();
+        var repository = host.CreateConfigurationRepositoryFromCurrentVersion();
+        var station = Station("Étang", server.Port, "ST01");
+        repository.Add(station);
+        repository.Add(new SirenesMeasure { Name = "Eau", Parent = station, ValueTimeSeries = new ScalarTimeSeries { Source = new NkeDataSource { FileTagName = "Temperature" } } });
+        // The user's folder, holding a series with no source, becomes the raw folder.
+        var folder = new Folder { Name = "Brut", Parent = station };
+        repository.Add(folder);
+        repository.Add(new ScalarTimeSeries { Name = "Manual", Parent = folder });
+        repository.SaveChanges();
+        server.AddMail("nke", DateTimeOffset.Now.AddDays(-1), ("NKE_20261201_ST01_mesures.txt", Declarations + "011226120000 12.5 3.6 0\n"));
+        station.DownloadConfigurationAndUpdate = true;
+        repository.Update(station);
+        var settings = repository.GetSingletonEntity<NkeGeneralSettings>();
+        settings.InfluxScheduler.Enable = true;
+        repository.Update(settings);
+        repository.SaveChanges();
+        host.StartExecution(module);
+
+        host.RunTask(host.Tasks.Tasks.Single());
+
+        var value = host.EntityStore.GetEntities<SirenesMeasure>().Single(m => m.Name == "Eau").ValueTimeSeries;
+        var raw = host.EntityStore.GetEntities<ScalarTimeSeries>().Single(s => s.Parent == folder && s.Name == "Temperature");
+        Assert.Equal([12.5], value.DataSamples.Select(s => s.Value));
+        Assert.Equal([12.5], raw.DataSamples.Select(s => s.Value));
+    }
+
+    [Fact]
     public void ParserSkipsRowsBeforeTheDeclarations()
     {
         string file = WriteFile("011226100000 1 2 0", "v:1,Temperature,°C", "v:2,pH,", "011226120000 12.5 7.9 0");
@@ -133,9 +165,10 @@ public class NkeTests
     }
 
     [Fact]
-    public void TagsAreReadOnlyFromAMesuresFile()
+    public void TagsAreReadTrimmedOnlyFromAMesuresFile()
     {
-        string folder = Path.GetDirectoryName(WriteFile("v:1,Temperature,°C"));
+        string folder = Path.GetDirectoryName(WriteFile("v:1, Temperature,°C"));
+        Assert.Equal(["Temperature"], NkeParser.GetMeasureTags(folder));
         File.Move(Path.Combine(folder, "NKE_20261201_ST01_mesures.txt"), Path.Combine(folder, "NKE_20261201_ST01_alarmes.txt"));
 
         Assert.Empty(NkeParser.GetMeasureTags(folder));
