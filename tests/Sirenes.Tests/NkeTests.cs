@@ -74,11 +74,7 @@ public class NkeTests
         var (host, module, repository, _) = SaveStation(server, failing);
         // Mailed after the save: only the task's download brings it.
         server.AddMail("nke", DateTimeOffset.Now, ("NKE_20261202_ST01_mesures.txt", Declarations + "021226120000 14 3.5 0\n"));
-        var settings = repository.GetSingletonEntity<NkeGeneralSettings>();
-        settings.InfluxScheduler.Enable = true;
-        repository.Update(settings);
-        repository.SaveChanges();
-        host.StartExecution(module);
+        StartExecutionWithTheScheduler(host, module, repository);
 
         var errors = TestHost.CaptureTrace(() => host.RunTask(host.Tasks.Tasks.Single())).Where(e => e.Type == TraceEventType.Error).ToList();
 
@@ -111,11 +107,7 @@ public class NkeTests
         server.AddMail("nke", DateTimeOffset.Now.AddDays(-1), ("NKE_20261201_ST01_mesures.txt", Declarations + "011226120000 12.5 3.6 0\n"));
         station.DownloadConfigurationAndUpdate = true;
         repository.Update(station);
-        var settings = repository.GetSingletonEntity<NkeGeneralSettings>();
-        settings.InfluxScheduler.Enable = true;
-        repository.Update(settings);
-        repository.SaveChanges();
-        host.StartExecution(module);
+        StartExecutionWithTheScheduler(host, module, repository);
 
         host.RunTask(host.Tasks.Tasks.Single());
 
@@ -187,6 +179,15 @@ public class NkeTests
         repository.Add(station);
         repository.SaveChanges();
         return (host, module, repository, station);
+    }
+
+    private static void StartExecutionWithTheScheduler(InfluxHost host, SirenesModule module, IConfigurationRepository repository)
+    {
+        var settings = repository.GetSingletonEntity<NkeGeneralSettings>();
+        settings.InfluxScheduler.Enable = true;
+        repository.Update(settings);
+        repository.SaveChanges();
+        host.StartExecution(module);
     }
 
     private static NkeSireneStation Station(string name, int port, string identifier) => new()
