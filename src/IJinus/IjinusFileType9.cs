@@ -24,22 +24,20 @@ namespace FendaVia.Influx.Sirenes.IJinus
         /// </summary>
         public override IEnumerable<DataSample<double>> GetDataSamples(IJinusDataTypes dataType)
         {
-            DataSample<double> dataType1 = null;
-            List<DataSample<double>> value = new List<DataSample<double>>();
+            List<DataSample<double>> samples = new List<DataSample<double>>();
             for (int i = 0; i < series.GetLength(0); i++)
             {
                 // One timestamp is shared by all samples of record i.
                 DateTime dt = IJinusDataReader.ConvertUNIXSeconds(series[i, 0, 0]);
-                for (int var2 = 1; var2 < series.GetLength(1); var2++)
+                for (int row = 1; row < series.GetLength(1); row++)
                 {
-                    for (int var3 = 1; var3 < series.GetLength(2); var3++)
+                    for (int column = 1; column < series.GetLength(2); column++)
                     {
-                        dataType1 = InfluxDataSampleHelper.CreateRaw(dt, (double)series[i, var2, var3]);
-                        value.Add(dataType1);
+                        samples.Add(InfluxDataSampleHelper.CreateRaw(dt, (double)series[i, row, column]));
                     }
                 }
             }
-            return value;
+            return samples;
         }
         public override IEnumerable<IJinusDataTypes> GetDataTypes()
         {
@@ -80,8 +78,7 @@ namespace FendaVia.Influx.Sirenes.IJinus
                 {
                     for (int k = 0; k < Dimension3Size; k++)
                     {
-                        float value = reader.ReadSingle();
-                        series[i, j, k] = value;
+                        series[i, j, k] = reader.ReadSingle();
                     }
                 }
             }
