@@ -86,14 +86,14 @@ namespace FendaVia.Influx.Sirenes
                 context.CancellationToken.ThrowIfCancellationRequested();
                 TraceSource.TraceVerbose(fileName);
 
-                foreach (var iJinusDateSource in stationIjinusDataSources.Distinct())
+                foreach (var ijinusDataSource in stationIjinusDataSources.Distinct())
                 {
                     // The same file is parsed once per data source, each time keeping only the
                     // values for that source's DataId.
-                    var dataSamples = IJinusParser.GetDataSamples(fileName, iJinusDateSource.DataId).ToList();
-                    iJinusDateSource.ScaleAndSaveDataSamples(dataSamples, DateTimeHelper.UtcMaxValueInSeconds);
+                    var dataSamples = IJinusParser.GetDataSamples(fileName, ijinusDataSource.DataId).ToList();
+                    ijinusDataSource.ScaleAndSaveDataSamples(dataSamples, DateTimeHelper.UtcMaxValueInSeconds);
 
-                    dispatcher.AppendObservedCompute(dataSamples, iJinusDateSource.TimeSeries);
+                    dispatcher.AppendObservedCompute(dataSamples, ijinusDataSource.TimeSeries);
                 }
 
                 // Delete the file or move them
