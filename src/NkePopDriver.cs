@@ -77,8 +77,8 @@ namespace FendaVia.Influx.Sirenes
                         }
                     }
 
-                    string backupFilName = Path.Combine(NkeEnvironment.ProcessDirectory, validUserName + "#" + Path.GetFileName(fileName));
-                    File.Copy(fileName, backupFilName, true);
+                    string backupFileName = Path.Combine(NkeEnvironment.ProcessDirectory, validUserName + "#" + Path.GetFileName(fileName));
+                    File.Copy(fileName, backupFileName, true);
                 }
 
                 if (hasReachedLastMessageServerTime)

@@ -35,11 +35,11 @@ public class NkeSireneStation : SireneStationBase
         this.ServerAddress = "pop3.live.com";
     }
 
-    [DataMember(Name = "StationIdentifier")]
     /// <summary>
     /// Gets or sets the identifier.
     /// </summary>
     /// <value>The identifier.</value>
+    [DataMember(Name = "StationIdentifier")]
     [ConfigurationPersistable]
     [LocalizableDisplayName(typeof(SirenesResources))]
     public string StationIdentifier { get; set; }
@@ -239,10 +239,10 @@ public class NkeSireneStation : SireneStationBase
         NkeGeneralSettings settings = context.GetSingletonEntity<NkeGeneralSettings>();
         // Mapping order matters: with mappings "Temp" and "Temperature", a tag "Temperature1"
         // resolves to whichever comes first.
-        NkeGeneralSettingsMeasureMapping settingsMeaasureMapping = settings.MeasureSettings.FirstOrDefault(m => tagName.StartsWith(m.FileTagName, StringComparison.CurrentCultureIgnoreCase));
-        if (settingsMeaasureMapping != null)
+        NkeGeneralSettingsMeasureMapping measureMapping = settings.MeasureSettings.FirstOrDefault(m => tagName.StartsWith(m.FileTagName, StringComparison.CurrentCultureIgnoreCase));
+        if (measureMapping != null)
         {
-            return settingsMeaasureMapping.QuantityId != null ? context.Repository.Get<Quantity>(settingsMeaasureMapping.QuantityId.Value) : null;
+            return measureMapping.QuantityId != null ? context.Repository.Get<Quantity>(measureMapping.QuantityId.Value) : null;
         }
 
         return null;
