@@ -40,8 +40,6 @@ namespace FendaVia.Influx.Sirenes.Configuration
             {
                 Context.ReportMessage(SirenesResources.LoadingConfiguration);
 
-                IEnumerable<EntityBase> loadedTopkapiEntities = Context.AllEntities.OfType<EntityBase>();
-
                 Context.UpdateEntity(TopkapiSireneStation);
             }
             catch (Exception ex)
